@@ -509,6 +509,7 @@ namespace GenerativeDesign.Dynamo.GraphModel.DynamoGraphModel
                 homeWorkspaceModel.EngineController.LibraryServices.LibraryLoaded -= LibraryServices_LibraryLoaded;
 
             }
+            foreach (DynamoGraphNode graphNode in GraphNodes.Values) graphNode.Value.PropertyChanged -= OnNodelModelPropertyChanged;
             // After this the workspace reference is null. Calling Dispose twice would dereference
             // null.
             currentWorkspaceModel = null;

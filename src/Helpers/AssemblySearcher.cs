@@ -2,7 +2,6 @@ using Dynamo.Graph.Nodes;
 using Dynamo.Graph.Nodes.CustomNodes;
 using Dynamo.Logging;
 using Dynamo.Models;
-using ProtoCore.AST;
 using GenerativeDesign.AssemblyInspector;
 using GenerativeDesign.AssemblyInspector.Interfaces;
 using GenerativeDesign.AssemblyInspector.Inspections;

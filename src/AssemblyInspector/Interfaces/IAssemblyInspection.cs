@@ -1,0 +1,6 @@
+namespace GenerativeDesign.AssemblyInspector.Interfaces;
+
+public interface IAssemblyInspection
+{
+    bool Check(IAssemblyDefinitionLoader assemblyDefinitionLoader);
+}

@@ -1,0 +1,6 @@
+namespace GenerativeDesign.AssemblyInspector.Interfaces;
+
+public interface IAssemblyInspector
+{
+    bool Inspect(IAssemblyInspection inspection);
+}

@@ -1,0 +1,8 @@
+namespace GenerativeDesign.Dynamo.GraphModel.Enums
+{
+    public enum NodeOutputTypes
+    {
+        Question,
+        None
+    }
+}
