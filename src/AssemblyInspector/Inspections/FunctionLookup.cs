@@ -9,7 +9,7 @@ internal static class FunctionLookup
     public static TypeDefinition LoadClass(this IAssemblyDefinitionLoader loader, FunctionDetails function)
     {
         var className = function.ClassName.Replace('+', '/');
-        return loader.Load(function.Assembly).Modules.SelectMany(m => m.GetTypes()).FirstOrDefault(t => t.FullName == className)
+        return loader.Load(function.Assembly).Modules.Select(m => m.GetType(className)).FirstOrDefault(t => t != null)
             ?? throw new InvalidOperationException($"Class {function.ClassName} not found in {function.Assembly}");
     }
 
