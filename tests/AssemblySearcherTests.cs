@@ -69,6 +69,9 @@ public class AssemblySearcherTests
         Assert.False(searcher.HasValidReturnType(new DSFunctionBase(NodeLibrary.Function(nameof(NodeLibrary.Pick)), 1)));
         Assert.True(searcher.HasValidReturnType(new DSFunctionBase(NodeLibrary.Function(nameof(NodeLibrary.Names)), 1)));
         Assert.False(searcher.HasValidReturnType(new NodeModel()));
+        var pick = NodeLibrary.Function(nameof(NodeLibrary.Pick));
+        var builtInPick = new DSFunctionBase(new(pick.Assembly, pick.ClassName, pick.FunctionName, true), 1);
+        Assert.False(searcher.HasValidReturnType(new Function(new CustomNodeDefinition([builtInPick]), 1, 1)));
     }
 
     [Fact]

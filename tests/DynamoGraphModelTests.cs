@@ -229,5 +229,6 @@ public class DynamoGraphModelTests
         Assert.True(belowHost2.TryGetInputAs<double>(0, out var value));
         Assert.Equal(2.5, value);
         Assert.False(belowHost2.TryGetInputAs<string>(0, out _));
+        Assert.False(belowHost2.TryGetInputAs<int>(0, out _));
     }
 }

@@ -27,9 +27,8 @@ public static class NodeModelExtensions
                 return codeBlockNode.AsFunctionDetails();
             // In Custom Nodes the underlying Node is the NodeModel.Function type, which should be mapped to its underlying ZeroTouch nodes.
             case Function customNodeFunction:
-                // Built-in functions inside the custom node are always skipped here, since the
-                // one-argument overload is used regardless of includeBuiltIn.
-                return customNodeFunction.Definition.FunctionBody.SelectMany(n => n.GetUnderlyingFunctionDetails()).ToArray();
+                // Built-in functions inside the custom node follow includeBuiltIn as well.
+                return customNodeFunction.Definition.FunctionBody.SelectMany(n => n.GetUnderlyingFunctionDetails(includeBuiltIn)).ToArray();
             // ZeroTouchNodes of type DSFunction is a function call, and should be mapped to it contained FunctionDescriptor.
             case DSFunctionBase dsFunctionBase:
                 var descriptor = dsFunctionBase.Controller.Definition;
@@ -111,12 +110,11 @@ public static class NodeModelExtensions
         // Reads the cached value of the connected upstream node, so before evaluation it is
         // usually null and the call returns false.
         var inputValue = upstreamNodeWithIndex.Item2.CachedValue;
-        if (inputValue?.Data != null && inputValue.Data.GetType().Equals(typeof(T)))
-            input = (T)inputValue.Data;
+        if (inputValue?.Data == null || !inputValue.Data.GetType().Equals(typeof(T)))
+            return false;
 
-        // For a non-nullable value type T the default is never null, so an unmatched input still
-        // returns true with that default.
-        return input != null;
+        input = (T)inputValue.Data;
+        return true;
     }
 
     [System.Diagnostics.Contracts.Pure] public static List<NodeModel> GetDownstreamNeighbors(this NodeModel node) => node.OutPorts.Select(x => x.Connectors).SelectMany(n => n.Select(x => x.End.Owner).ToList()).ToList();
