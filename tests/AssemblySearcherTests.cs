@@ -54,8 +54,7 @@ public class AssemblySearcherTests
         Assert.True(searcher.DependsOnHostApplication(codeBlock));
         Assert.True(searcher.DependsOnHostApplication(customNode));
 
-        var builtIn = NodeLibrary.Function(nameof(NodeLibrary.Describe));
-        Assert.False(searcher.DependsOnHostApplication(new DSFunctionBase(new(builtIn.Assembly, builtIn.ClassName, builtIn.FunctionName, true), 1)));
+        Assert.False(searcher.DependsOnHostApplication(new DSFunctionBase(NodeLibrary.Function(nameof(NodeLibrary.Describe), true), 1)));
         var hostLibrary = new DSFunctionBase(new FunctionDescriptor("RevitNodes.dll", "Revit.Elements.Wall", "ByCurve"), 2);
         Assert.True(Searcher(SingletonHostDependecies.Instance).DependsOnHostApplication(hostLibrary));
     }
@@ -69,8 +68,7 @@ public class AssemblySearcherTests
         Assert.False(searcher.HasValidReturnType(new DSFunctionBase(NodeLibrary.Function(nameof(NodeLibrary.Pick)), 1)));
         Assert.True(searcher.HasValidReturnType(new DSFunctionBase(NodeLibrary.Function(nameof(NodeLibrary.Names)), 1)));
         Assert.False(searcher.HasValidReturnType(new NodeModel()));
-        var pick = NodeLibrary.Function(nameof(NodeLibrary.Pick));
-        var builtInPick = new DSFunctionBase(new(pick.Assembly, pick.ClassName, pick.FunctionName, true), 1);
+        var builtInPick = new DSFunctionBase(NodeLibrary.Function(nameof(NodeLibrary.Pick), true), 1);
         Assert.False(searcher.HasValidReturnType(new Function(new CustomNodeDefinition([builtInPick]), 1, 1)));
     }
 

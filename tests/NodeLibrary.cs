@@ -17,5 +17,5 @@ public static class NodeLibrary
 
     public static List<string> Names(int count) => Enumerable.Repeat("name", count).ToList();
 
-    public static FunctionDescriptor Function(string name) => new(typeof(NodeLibrary).Assembly.Location, typeof(NodeLibrary).FullName!, name);
+    public static FunctionDescriptor Function(string name, bool isBuiltIn = false) => new(typeof(NodeLibrary).Assembly.Location, typeof(NodeLibrary).FullName!, name, isBuiltIn);
 }
