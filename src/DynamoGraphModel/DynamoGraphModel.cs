@@ -42,7 +42,7 @@ namespace GenerativeDesign.Dynamo.GraphModel.DynamoGraphModel
         public ObservableCollection<DynamoGraphNode> CacheNodes { get; set; } = new();
 
         /// <summary>
-        /// Specifies a collection that maps each <see cref="CoreNodeModels.NodeModel.GUID"/> to the associated <see cref="DynamoGraphNode"/> that encapsulate the <see cref="CoreNodeModels.NodeModel"/>.
+        /// Specifies a collection that maps each <see cref="NodeModel.GUID"/> to the associated <see cref="DynamoGraphNode"/> that encapsulate the <see cref="NodeModel"/>.
         /// </summary>
         public Dictionary<Guid, DynamoGraphNode> GraphNodes { get; set; } = new();
 
@@ -76,7 +76,7 @@ namespace GenerativeDesign.Dynamo.GraphModel.DynamoGraphModel
         public HashSet<DynamoGraphNode> BeforeOutputButNotAfterInput_HostAffectedNodes { get; set; } = new();
 
         /// <summary>
-        /// Specifies a collection that stores the <see cref="DynamoGraphNode"/> that <see cref="DynamoGraphNode.IsHostDependentNode"/> of the <see cref="HashSet{T}"/> of the <see cref="HostAffectedNodes"/> (i.e. has affected any other node upstream).
+        /// Specifies a collection that stores the <see cref="DynamoGraphNode"/> that <see cref="DynamoGraphNode.IsHostApplicationDependentNode"/> of the <see cref="HashSet{T}"/> of the <see cref="BeforeOutputButNotAfterInput_HostAffectedNodes"/> (i.e. has affected any other node upstream).
         /// </summary>
         public HashSet<DynamoGraphNode> BeforeOutputButNotAfterInput_HostNodes { get; set; } = new();
 
@@ -97,12 +97,12 @@ namespace GenerativeDesign.Dynamo.GraphModel.DynamoGraphModel
         public HashSet<DynamoGraphNode> BeforeOutputButNotAfterInput_HostAffectedNodes_AfterAllHostNodes { get; set; } = new();
 
         /// <summary>
-        /// Specifies a collection that stores the <see cref="DynamoGraphNode"/> that are just before all the Remember Nodes after all Host Nodes of the extended <see cref="HashSet{T}"/> of the <see cref="HostNodes"/>, this collection is a subset of the collection for attributed in <see cref="AfterAllHostNodes"/>.
+        /// Specifies a collection that stores the <see cref="DynamoGraphNode"/> that are just before all the Remember Nodes after all Host Nodes of the extended <see cref="HashSet{T}"/> of the <see cref="BeforeOutputButNotAfterInput_HostNodes"/>, this collection is a subset of the collection for attributed in <see cref="BeforeOutputButNotAfterInput_HostAffectedNodes_AfterAllHostNodes"/>.
         /// </summary>
         public HashSet<DynamoGraphNode> BeforeOutputButNotAfterInput_HostAffectedNodes_LastHostNodes { get; set; } = new();
 
         /// <summary>
-        /// Specifies a collection that stores the <see cref="DynamoGraphNode"/> that represent the leaf node within the context of traversal direction and has all upstream nodes connect to a <see cref="GenerativeDesign.Dynamo.GraphModel.DynamoGraphModel.DynamoGraphNode"/> that encapsulate <see cref="PythonNodeModels.PythonNode"/> with name starting with `# Remember => `, this collection is a subset of the collection for attributed in <see cref="LastHostNodes"/>.
+        /// Specifies a collection that stores the <see cref="DynamoGraphNode"/> that represent the leaf node within the context of traversal direction and has all upstream nodes connect to a <see cref="GenerativeDesign.Dynamo.GraphModel.DynamoGraphModel.DynamoGraphNode"/> that encapsulate <see cref="PythonNodeModels.PythonNode"/> with name starting with `# Remember => `, this collection is a subset of the collection for attributed in <see cref="BeforeOutputButNotAfterInput_HostAffectedNodes_LastHostNodes"/>.
         /// </summary>
         public HashSet<DynamoGraphNode> BeforeOutputButNotAfterInput_HostAffectedNodes_AllDownStreamsConnectedToRememberNode { get; set; } = new();
 
@@ -116,7 +116,7 @@ namespace GenerativeDesign.Dynamo.GraphModel.DynamoGraphModel
         private readonly HashSet<DynamoGraphNode> validOutputNodes = new();
 
         /// <summary>
-        /// Specifies a collection that stores all the <see cref="DynamoGraphNode"/> that are affected by the changes made to <see cref="CoreNodeModels.NodeModel"/> during the connector add or delete event and is assigned to <see cref="OnGraphPostExecution(object, EvaluationCompletedEventArgs)"/>
+        /// Specifies a collection that stores all the <see cref="DynamoGraphNode"/> that are affected by the changes made to <see cref="NodeModel"/> during the connector add or delete event and is assigned to <see cref="OnGraphPostExecution(object, EvaluationCompletedEventArgs)"/>
         /// </summary>
         private HashSet<DynamoGraphNode> previousAffectedNodeFromConnectorUpdate = new();
 
